@@ -121,11 +121,11 @@ public sealed class BootRunnerTests : IDisposable
     [AvaloniaFact]
     public async Task ManifestUrlOnAnotherHostOrScheme_CountsAsNoServer()
     {
-        int port = Serve("2.0", Package("2.0", "new.txt"), url: "http://localhost/pkg.zip");
+        Serve("2.0", Package("2.0", "new.txt"), url: "http://localhost/pkg.zip");
         var window = await Boot();
         Assert.StartsWith("Ошибка: нет связи с сервером", Status(window).Text);
 
-        Serve("2.0", Package("2.0", "new.txt"), url: $"https://127.0.0.1:{port}/pkg.zip");
+        Serve("2.0", Package("2.0", "new.txt"), url: "https://127.0.0.1/pkg.zip");
         window = await Boot();
         Assert.StartsWith("Ошибка: нет связи с сервером", Status(window).Text);
         Assert.Equal([ManifestPath, ManifestPath], _requests);
@@ -217,7 +217,7 @@ public sealed class BootRunnerTests : IDisposable
     /// Serves the manifest and the package on 127.0.0.1 and points the bootstrap at it. The url and
     /// the hash default to the package's real ones.
     /// </summary>
-    private int Serve(string version, byte[] package, string? url = null, string? sha256 = null)
+    private void Serve(string version, byte[] package, string? url = null, string? sha256 = null)
     {
         int port = FreePort();
         string api = $"http://127.0.0.1:{port}";
@@ -245,6 +245,5 @@ public sealed class BootRunnerTests : IDisposable
             }
         });
         Environment.SetEnvironmentVariable("EVELRISE_LAUNCHER_API", api);
-        return port;
     }
 }
