@@ -364,10 +364,19 @@ internal static class BootRunner
             try { Directory.Delete(oldDir, recursive: true); } catch { }
         }
         // The current copy moves to ".old" first and then ".new" takes its name. Between these two
-        // moves no "app" folder exists.
-        if (Directory.Exists(AppDir))
+        // moves no "app" folder exists; if the second move fails, the current copy moves back.
+        bool moved = Directory.Exists(AppDir);
+        if (moved)
             Directory.Move(AppDir, oldDir);
-        Directory.Move(newDir, AppDir);
+        try
+        {
+            Directory.Move(newDir, AppDir);
+        }
+        catch (IOException) when (moved)
+        {
+            Directory.Move(oldDir, AppDir);
+            throw;
+        }
         if (Directory.Exists(oldDir))
         {
             // Removing the old copy is best effort. A leftover ".old" is cleared at the start of
