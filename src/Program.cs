@@ -305,19 +305,28 @@ internal static class BootRunner
         long total = resp.Content.Headers.ContentLength ?? latest.Size;
 
         string tmp = Path.Combine(Path.GetTempPath(), "evelrise-launcher-" + Guid.NewGuid().ToString("N") + ".zip");
-        await using (var src = await resp.Content.ReadAsStreamAsync())
-        await using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+        try
         {
-            byte[] buf = new byte[65536];
-            long done = 0;
-            int r;
-            while ((r = await src.ReadAsync(buf)) > 0)
+            await using (var src = await resp.Content.ReadAsStreamAsync())
+            await using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
             {
-                await fs.WriteAsync(buf.AsMemory(0, r));
-                done += r;
-                if (total > 0)
-                    ui.SetProgress((double)done / total);
+                byte[] buf = new byte[65536];
+                long done = 0;
+                int r;
+                while ((r = await src.ReadAsync(buf)) > 0)
+                {
+                    await fs.WriteAsync(buf.AsMemory(0, r));
+                    done += r;
+                    if (total > 0)
+                        ui.SetProgress((double)done / total);
+                }
             }
+        }
+        catch
+        {
+            // A download cut off midway leaves no partial file behind.
+            try { File.Delete(tmp); } catch { }
+            throw;
         }
 
         string actual;
