@@ -76,7 +76,7 @@ internal sealed class BootWindow : Window
     private static readonly IBrush ErrorRed = new SolidColorBrush(Color.Parse("#FF6B61"));
 
     private readonly TextBlock _status;
-    private readonly Avalonia.Controls.ProgressBar _bar;
+    private readonly ProgressBar _bar;
     private readonly Button _close;
 
     public BootWindow()
@@ -111,7 +111,7 @@ internal sealed class BootWindow : Window
             Foreground = TextPrimary,
             TextWrapping = TextWrapping.Wrap,
         };
-        _bar = new Avalonia.Controls.ProgressBar
+        _bar = new ProgressBar
         {
             Minimum = 0,
             Maximum = 100,
